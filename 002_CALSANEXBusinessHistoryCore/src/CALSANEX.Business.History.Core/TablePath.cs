@@ -32,7 +32,7 @@ namespace CALSANEX.Business.History.Core
         {
             get
             {
-                if (_depth == -1) { }
+                if (_depth == -1) { _depth = analyseDepth(); }
                 return _depth;
             }
         }
@@ -120,6 +120,7 @@ namespace CALSANEX.Business.History.Core
         {
             TableName = tableName;
             Schema = schema;
+            PrimaryKey = primaryKeyOf(tableName, schema);
             _childs = lookForChilds(this, this);
             return this;
         }
@@ -145,18 +146,7 @@ namespace CALSANEX.Business.History.Core
                                 actual.ParentKey = parent.PrimaryKey;
                             
                                 Table _table = _database.Tables[fkTableName];
-                                ColumnCollection _column = _database.Tables[fkTableName, schema].Columns;
-                                StringBuilder pk = new StringBuilder();
-                                foreach (Column col in _column)
-                                {
-                                    if (col.InPrimaryKey)
-                                    {
-                                        pk.Append("[");
-                                        pk.Append(col.Name);
-                                        pk.Append("]");
-                                    }
-                                }
-                                actual.PrimaryKey = pk.ToString();
+                                actual.PrimaryKey = primaryKeyOf(fkTableName, schema);
                                 actual._childs = lookForChilds(root, actual);
                                 output.Add(actual);
                             }
@@ -167,10 +157,30 @@ namespace CALSANEX.Business.History.Core
                 }//foreachrow
                 return output;
         }
+        private string primaryKeyOf(string tableName, string schema)
+        {
+            ColumnCollection _column = _database.Tables[tableName, schema].Columns;
+            StringBuilder pk = new StringBuilder();
+            foreach (Column col in _column)
+            {
+                if (col.InPrimaryKey)
+                {
+                    pk.Append("[");
+                    pk.Append(col.Name);
+                    pk.Append("]");
+                }
+            }
+            return pk.ToString();
+        }
+
         private int analyseDepth()
         {
             int output = -1;
-            if (Childs.Count == 0) { }
+            if (Childs.Count == 0) { output = 0; }
+            foreach (TablePath child in Childs)
+            {
+                output = Math.Max(output, child.Depth + 1);
+            }
 
             return output;
         }

@@ -81,6 +81,7 @@ namespace CALSANEX.Technical.History.PackageBuilder
 
         public void InitialiseDataFlow(string rootTable, string rootPrimaryKey, string where, string child, string primaryKey)
         {
+            rootAddParentable(rootTable, rootPrimaryKey, where);
         }
 
         private void rootAddParentable(string parentTable, string parentPrimaryKey, string where)

@@ -37,6 +37,11 @@ namespace CALSANEX.Technical.History.PackageBuilder
             addDataflow();
             addSourceCM();
             addSourceConnection();
+            addMulticast();
+            addPdtSource();
+            addSort();
+            addMerge();
+            addFactDestination();
             
             Application app1 = new Application();
             
