@@ -10,7 +10,12 @@ namespace TablePathExample
         {
             TablePath path = new TablePath();
             Console.WriteLine("Databases: " + string.Join(", ", path.GetDatabaseList(args[0], ServerAuthMode.Integrated, null, null)));
-            Console.WriteLine("Connected: " + path.ConnectToDatabase(args[0], args[1], ServerAuthMode.Integrated, null, null));
+            bool connected = path.ConnectToDatabase(args[0], args[1], ServerAuthMode.Integrated, null, null);
+            Console.WriteLine("Connected: " + connected);
+            if (!connected)
+            {
+                return;
+            }
             print(path.AnalyseDatabaseBy(args[2], args[3]), "");
         }
 
