@@ -8,24 +8,10 @@ using Microsoft.Data.Sqlite;
 
 namespace Microsoft.AnalysisServices.AdomdClient
 {
-    public class AdomdConnection
+    public class AdomdConnection : StandIn.CatalogConnection
     {
-        private string _connectionString;
-        private SqliteConnection _store;
-
-        public AdomdConnection(string connectionString)
+        public AdomdConnection(string connectionString) : base(connectionString)
         {
-            _connectionString = connectionString;
-        }
-
-        public void Open()
-        {
-            _store = StandIn.Store.Open(StandIn.Store.CatalogOf(_connectionString));
-        }
-
-        internal SqliteConnection StoreConnection
-        {
-            get { return _store; }
         }
     }
 
@@ -47,7 +33,7 @@ namespace Microsoft.AnalysisServices.AdomdClient
             {
                 throw new System.NotSupportedException("The stand-in reads only: select [Measures].[M] on columns from [C]");
             }
-            SqliteCommand command = _connection.StoreConnection.CreateCommand();
+            SqliteCommand command = _connection.Catalog.CreateCommand();
             command.CommandText = "select \"" + mdx.Groups[1].Value + "\" from \"" + mdx.Groups[2].Value + "\" limit 1";
             CellSet cells = new CellSet();
             using (SqliteDataReader reader = command.ExecuteReader())

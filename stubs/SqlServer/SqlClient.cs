@@ -9,24 +9,10 @@ using Microsoft.Data.Sqlite;
 
 namespace System.Data.SqlClient
 {
-    public class SqlConnection
+    public class SqlConnection : StandIn.CatalogConnection
     {
-        private string _connectionString;
-        private SqliteConnection _store;
-
-        public SqlConnection(string connectionString)
+        public SqlConnection(string connectionString) : base(connectionString)
         {
-            _connectionString = connectionString;
-        }
-
-        public void Open()
-        {
-            _store = StandIn.Store.Open(StandIn.Store.CatalogOf(_connectionString));
-        }
-
-        internal SqliteConnection StoreConnection
-        {
-            get { return _store; }
         }
     }
 
@@ -75,7 +61,7 @@ namespace System.Data.SqlClient
 
         private SqliteCommand toStore()
         {
-            SqliteCommand command = _connection.StoreConnection.CreateCommand();
+            SqliteCommand command = _connection.Catalog.CreateCommand();
             string sql = Regex.Replace(_commandText, @"\[[^\]]+\]\.\[dbo\]\.", "dbo.", RegexOptions.IgnoreCase);
             command.CommandText = Regex.Replace(sql, @"convert\s*\(\s*\w+\s*,\s*([^,()]+?)\s*,\s*\d+\s*\)", "$1", RegexOptions.IgnoreCase);
             foreach (KeyValuePair<string, object> parameter in _parameters)

@@ -57,3 +57,28 @@ namespace StandIn
         }
     }
 }
+
+namespace StandIn
+{
+    /// <summary>A client connection of a stand-in: Open opens the catalog that the connection string's Initial Catalog names.</summary>
+    public class CatalogConnection
+    {
+        private string _connectionString;
+        private SqliteConnection _catalog;
+
+        public CatalogConnection(string connectionString)
+        {
+            _connectionString = connectionString;
+        }
+
+        public void Open()
+        {
+            _catalog = Store.Open(Store.CatalogOf(_connectionString));
+        }
+
+        public SqliteConnection Catalog
+        {
+            get { return _catalog; }
+        }
+    }
+}
