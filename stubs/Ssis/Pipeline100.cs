@@ -375,7 +375,7 @@ namespace Microsoft.SqlServer.Dts.Pipeline.Wrapper
             { FlatFileDestination, new[] { 1, 0, 1 } },
             { Multicast, new[] { 1, 1, 0 } },
             { "DTSTransform.Sort", new[] { 1, 1, 0 } },
-            { "DTSTransform.Merge", new[] { 2, 1, 0 } }
+            { "DTSTransform.MergeJoin", new[] { 2, 1, 0 } }
         };
 
         internal static int[] LayoutOf(IDTSComponentMetaData100 component)
@@ -393,7 +393,7 @@ namespace Microsoft.SqlServer.Dts.Pipeline.Wrapper
             return string.Equals(component.ComponentClassID, classID, StringComparison.OrdinalIgnoreCase);
         }
 
-        /// <summary>Multicast, Sort and Merge pass their (first) input's columns on.</summary>
+        /// <summary>Multicast, Sort and Merge Join pass their (first) input's columns on.</summary>
         internal static bool PassesOn(IDTSComponentMetaData100 component)
         {
             return component.InputCollection.Count > 0 && component.OutputCollection.Count > 0;

@@ -100,6 +100,11 @@ namespace Microsoft.SqlServer.Dts.Pipeline
             get { return _endOfRowset; }
         }
 
+        public int RowCount
+        {
+            get { return _rows.Count; }
+        }
+
         public object this[int columnIndex]
         {
             get { return _rows[_currentRow][columnIndex]; }

@@ -8,11 +8,13 @@ namespace CALSANEX.Business.History.Core.Tests
 {
     public class TablePathTests
     {
-        // Customer <- Orders (composite key) <- Line, which also references itself.
+        // Customer <- Orders (composite key) <- Line, which also references itself; Husband and Wife reference each other.
         private const string Schema =
             "create table Customer(Id integer primary key, Name text);" +
             "create table Orders(Region text, Number int, CustomerId int references Customer(Id), primary key(Region, Number));" +
-            "create table Line(Id int primary key, Region text, Number int, Parent int references Line(Id), foreign key(Region, Number) references Orders(Region, Number));";
+            "create table Line(Id int primary key, Region text, Number int, Parent int references Line(Id), foreign key(Region, Number) references Orders(Region, Number));" +
+            "create table Husband(Id int primary key, WifeId int references Wife(Id));" +
+            "create table Wife(Id int primary key, HusbandId int references Husband(Id));";
 
         public TablePathTests()
         {
@@ -39,6 +41,7 @@ namespace CALSANEX.Business.History.Core.Tests
         public void ConnectToDatabaseConnects()
         {
             Assert.True(new TablePath().ConnectToDatabase("localhost", "Shop", ServerAuthMode.Integrated, null, null));
+            Assert.False(new TablePath().ConnectToDatabase("localhost", "Missing", ServerAuthMode.Integrated, null, null));
         }
 
         [Fact]
@@ -61,6 +64,18 @@ namespace CALSANEX.Business.History.Core.Tests
             Assert.Equal("[Region][Number]", line.ParentKey);
             Assert.Empty(line.Childs);
             Assert.Equal(0, line.Depth);
+        }
+
+        [Fact]
+        public void AnalyseDatabaseByStopsAtATableAlreadyOnThePath()
+        {
+            TablePath path = new TablePath();
+            path.ConnectToDatabase("localhost", "Shop", ServerAuthMode.Integrated, null, null);
+
+            TablePath wife = Assert.Single(path.AnalyseDatabaseBy("Husband", "dbo").Childs);
+
+            Assert.Equal("Wife", wife.TableName);
+            Assert.Empty(wife.Childs);
         }
 
         [Fact]

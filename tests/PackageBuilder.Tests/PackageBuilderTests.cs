@@ -48,6 +48,14 @@ namespace CALSANEX.Technical.History.PackageBuilder.Tests
                 to.Elements("Input").Any(i => (string)i.Attribute("ID") == (string)path.Attribute("EndID"))).ToArray();
         }
 
+        /// <summary>The input columns of a flat-file destination, each mapped to the external metadata column of its name.</summary>
+        private static string[] mappedColumns(XElement destination)
+        {
+            return destination.Descendants("InputColumn").Where(column => destination.Descendants("ExternalMetadataColumn").Any(external =>
+                (string)external.Attribute("ID") == (string)column.Attribute("ExternalMetadataColumnID") && (string)external.Attribute("Name") == (string)column.Attribute("Name")))
+                .Select(column => (string)column.Attribute("Name")).ToArray();
+        }
+
         [Fact]
         public void SimpleExportJoinsTheSourceToTheFlatFile()
         {
@@ -63,6 +71,7 @@ namespace CALSANEX.Technical.History.PackageBuilder.Tests
                 package.Descendants("FlatFileColumn").Select(c => (string)c.Attribute("Name")));
             Assert.Equal(source.Descendants("OutputColumn").Select(c => (string)c.Attribute("DataType")),
                 package.Descendants("FlatFileColumn").Select(c => (string)c.Attribute("DataType")));
+            Assert.Equal(new[] { "ProductKey", "SalesOrderNumber", "SalesAmount" }, mappedColumns(destination));
         }
 
         [Fact]
@@ -92,20 +101,22 @@ namespace CALSANEX.Technical.History.PackageBuilder.Tests
             Assert.Single(paths(package, firstSort, merge));
             Assert.Single(paths(package, secondSort, merge));
             Assert.Equal(2, merge.Elements("Input").Count());
+            Assert.Equal("DTSTransform.MergeJoin", (string)merge.Attribute("ComponentClassID"));
+            Assert.Equal(new[] { "ProductKey", "SalesOrderNumber", "SalesAmount" }, mappedColumns(component(package, "FLF Fact Destination")));
         }
 
         [Fact]
-        public void HistoryExportSelectsFromTheQuotedRootTable()
+        public void HistoryExportSelectsTheFilteredRowsOfTheQuotedRootTable()
         {
             createAdventureWorksDW();
             HistoryExport export = new HistoryExport();
             export.CreatePackage(Connection);
 
-            export.InitialiseDataFlow("dbo.FactInternetSales", "ProductKey", null, null, null);
+            export.InitialiseDataFlow("dbo.FactInternetSales", "ProductKey", "ProductKey > 300", null, null);
             export.SavePackage();
 
             XElement source = component(XDocument.Load("_CALSANEX.History.dtsx"), "OLE dbo.FactInternetSales");
-            Assert.Equal("Select * from [dbo].[FactInternetSales]", source.Elements("Property").Single(p => (string)p.Attribute("Name") == "SqlCommand").Value);
+            Assert.Equal("Select * from [dbo].[FactInternetSales] where ProductKey > 300", source.Elements("Property").Single(p => (string)p.Attribute("Name") == "SqlCommand").Value);
             Assert.Equal(3, source.Descendants("OutputColumn").Count());
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -44,6 +45,8 @@ namespace CALSANEX.RealTime.RowMonitor.Tests
             start.RedirectStandardInput = true;
             start.RedirectStandardOutput = true;
             start.Environment["SQLSERVER_STANDIN_DATA"] = folder;
+            // A month-first culture: the timestamp must still be day-first, as CONVERT's style 103 reads it.
+            start.Environment["LC_ALL"] = "en_US.UTF-8";
             StringBuilder output = new StringBuilder();
             using (Process program = Process.Start(start))
             {
@@ -71,6 +74,8 @@ namespace CALSANEX.RealTime.RowMonitor.Tests
                 SqliteCommand command = connection.CreateCommand();
                 command.CommandText = "select OLAP from RealTimeMonitor";
                 Assert.Equal(2L, command.ExecuteScalar());
+                command.CommandText = "select Timestamp from RealTimeMonitor";
+                Assert.Equal(DateTime.Today, DateTime.ParseExact((string)command.ExecuteScalar(), "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture).Date);
             }
         }
     }

@@ -71,6 +71,21 @@ namespace CalsaNex.Technical.BI.ETL.Pipeline.XmlDestination.Tests
         }
 
         [Fact]
+        public void WritesTheRowsOfTheLastBufferUnderEncodedColumnNames()
+        {
+            _metaData.CustomPropertyCollection["Filename"].Value = _fileName;
+            _metaData.InputCollection[0].InputColumnCollection[1].Name = "Home City";
+
+            Assert.Equal(DTSValidationStatus.VS_ISVALID, _component.Validate());
+            _component.PreExecute();
+            _component.ProcessInput(_metaData.InputCollection[0].ID, new PipelineBuffer(new List<object[]> { new object[] { "Anna", "Paris" } }, true));
+            _component.PostExecute();
+
+            Assert.Equal("Paris", (string)XDocument.Load(_fileName).Root.Element("DataRow").Element("Home_x0020_City"));
+            Assert.Empty(_errors);
+        }
+
+        [Fact]
         public void ValidateBreaksOnAnEmptyFilename()
         {
             Assert.Equal(DTSValidationStatus.VS_ISBROKEN, _component.Validate());

@@ -21,7 +21,7 @@ namespace CALSANEX.Business.History.Core
         private static readonly ILog _log =
            LogManager.GetLogger("TablePath");
         private bool _isConnected = false;
-        private static List<string> _alreadyCaught = new List<string>();
+        private List<string> _alreadyCaught = new List<string>();
         private string _tableName;
         private string _primaryKey;
         private string _schema;
@@ -101,7 +101,7 @@ namespace CALSANEX.Business.History.Core
                 _database = _server.Databases[database];
                 _log.Info("Connected to " + server + "\\" + database);
          
-            output=true;
+            output = _database != null;
 
             }
             catch (Exception e)
@@ -128,12 +128,13 @@ namespace CALSANEX.Business.History.Core
         private List<TablePath> lookForChilds(TablePath root, TablePath parent)
         {
             List<TablePath> output = new List<TablePath>();
+            root._alreadyCaught.Add(parent.Schema + "." + parent.TableName);
              DataTable _keys = _database.Tables[parent.TableName, parent.Schema].EnumForeignKeys();
                  foreach (DataRow row in _keys.Rows)
                 {
                     String fkTableName = row[1].ToString();
                     String schema = row[0].ToString();
-                         if(!(fkTableName.Equals(parent.TableName) && schema.Equals(parent.Schema)))
+                         if(!root._alreadyCaught.Contains(schema + "." + fkTableName))
                             {
                                 _log.Info("scanning now " + fkTableName);
                           
@@ -155,6 +156,7 @@ namespace CALSANEX.Business.History.Core
                             _log.Info("preventing infiniteRecursion on " + fkTableName);
                         }
                 }//foreachrow
+                root._alreadyCaught.Remove(parent.Schema + "." + parent.TableName);
                 return output;
         }
         private string primaryKeyOf(string tableName, string schema)

@@ -94,6 +94,7 @@ namespace CALSANEX.Technical.History.PackageBuilder
                 cffc.DataScale = inputCollection[i].Scale;
                 Microsoft.SqlServer.Dts.Runtime.Wrapper.IDTSName100 o = (cffc as Microsoft.SqlServer.Dts.Runtime.Wrapper.IDTSName100);
                 o.Name = inputCollection[i].Name;
+                destInstance.SetUsageType(_flatfileDestination.InputCollection[0].ID, _flatfileDestination.InputCollection[0].GetVirtualInput(), inputCollection[i].LineageID, DTSUsageType.UT_READONLY);
             }
             
             destInstance.AcquireConnections(null);
@@ -113,7 +114,7 @@ namespace CALSANEX.Technical.History.PackageBuilder
         private void addMerge()
         {
             _mergeJoin = _mainpipe.ComponentMetaDataCollection.New();
-            _mergeJoin.ComponentClassID = "DTSTransform.Merge";
+            _mergeJoin.ComponentClassID = "DTSTransform.MergeJoin";
             _mergeJoinInstance = _mergeJoin.Instantiate();
             _mergeJoinInstance.ProvideComponentProperties();
             _mergeJoin.Name = "MRG Join Fact with Ref";

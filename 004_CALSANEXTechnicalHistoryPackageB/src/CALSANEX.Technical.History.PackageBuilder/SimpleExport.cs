@@ -52,10 +52,6 @@ namespace CALSANEX.Technical.History.PackageBuilder
             flatFileDestination.RuntimeConnectionCollection[0].ConnectionManagerID = destinationFile.ID;
             flatFileDestination.RuntimeConnectionCollection[0].ConnectionManager = Microsoft.SqlServer.Dts.Runtime.DtsConvert.GetExtendedInterface(destinationFile);
 
-            destInstance.AcquireConnections(null);
-            destInstance.ReinitializeMetaData();
-            destInstance.ReleaseConnections();
-
             IDTSOutput100 output = oledbDatasource.OutputCollection[0];
             IDTSInput100 destInput = flatFileDestination.InputCollection[0];
 
@@ -74,7 +70,16 @@ namespace CALSANEX.Technical.History.PackageBuilder
                 cffc.DataScale = inputCollection[i].Scale;
                 Microsoft.SqlServer.Dts.Runtime.Wrapper.IDTSName100 o = (Microsoft.SqlServer.Dts.Runtime.Wrapper.IDTSName100)cffc;
                 o.Name = inputCollection[i].Name;
+                destInstance.SetUsageType(destInput.ID, flatFileDestination.InputCollection[0].GetVirtualInput(), inputCollection[i].LineageID, DTSUsageType.UT_READONLY);
             }
+
+            destInstance.AcquireConnections(null);
+            destInstance.ReinitializeMetaData();
+            foreach (IDTSInputColumn100 ic in destInput.InputColumnCollection)
+            {
+                destInstance.MapInputColumn(destInput.ID, ic.ID, destInput.ExternalMetadataColumnCollection[ic.Name].ID);
+            }
+            destInstance.ReleaseConnections();
 
             Application app1 = new Application();
             app1.SaveToXml(name + ".dtsx", p, null);

@@ -109,7 +109,7 @@ namespace CalsaNex.Technical.BI.ETL.Pipeline.XmlDestination
                 }
             }
 
-            return DTSValidationStatus.VS_ISVALID;
+            return vs;
         }
 
         public override void PreExecute()
@@ -167,7 +167,7 @@ namespace CalsaNex.Technical.BI.ETL.Pipeline.XmlDestination
             int iteration = -1;
 
             // If there is no data to process, exit
-            if (buffer.EndOfRowset)
+            if (buffer.EndOfRowset && buffer.RowCount == 0)
             {
                 return;
             }
@@ -194,7 +194,7 @@ namespace CalsaNex.Technical.BI.ETL.Pipeline.XmlDestination
                         }
                         columnName = colInfos[i].ColumnName;
 
-                        Xml.WriteElementString(columnName, colData);
+                        Xml.WriteElementString(XmlConvert.EncodeLocalName(columnName), colData);
                         //For debugging purposes.
                         iteration = i;
                     }

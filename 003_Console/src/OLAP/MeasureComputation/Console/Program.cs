@@ -106,7 +106,7 @@ namespace CALSANEX.RealTime.RowMonitor
                 long sql = Convert.ToInt64(objSql.ToString());
                 long olap = Convert.ToInt64(adomdString) - 60398;
 
-                string currentTime = DateTime.Now.ToString();
+                string currentTime = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
 
 
                 StringBuilder commandBuilder = new StringBuilder();
