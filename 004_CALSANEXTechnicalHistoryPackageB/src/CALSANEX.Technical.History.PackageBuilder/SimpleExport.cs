@@ -70,7 +70,7 @@ namespace CALSANEX.Technical.History.PackageBuilder
                 cffc.DataScale = inputCollection[i].Scale;
                 Microsoft.SqlServer.Dts.Runtime.Wrapper.IDTSName100 o = (Microsoft.SqlServer.Dts.Runtime.Wrapper.IDTSName100)cffc;
                 o.Name = inputCollection[i].Name;
-                destInstance.SetUsageType(destInput.ID, flatFileDestination.InputCollection[0].GetVirtualInput(), inputCollection[i].LineageID, DTSUsageType.UT_READONLY);
+                destInstance.SetUsageType(destInput.ID, destInput.GetVirtualInput(), inputCollection[i].LineageID, DTSUsageType.UT_READONLY);
             }
 
             destInstance.AcquireConnections(null);
