@@ -92,7 +92,7 @@ namespace CALSANEX.Technical.History.PackageBuilder
             sourceInstance.ProvideComponentProperties();
             oledbDatasource.RuntimeConnectionCollection[0].ConnectionManagerID = SoureCMs[0].ID;
             oledbDatasource.RuntimeConnectionCollection[0].ConnectionManager = Microsoft.SqlServer.Dts.Runtime.DtsConvert.GetExtendedInterface(SoureCMs[0]);
-            sourceInstance.SetComponentProperty("AccessMode", 2);
+            sourceInstance.SetComponentProperty("AccessMode", (int)AccessMode.SQLCommand);
             sourceInstance.SetComponentProperty("SqlCommand", "Select * from " + quoteTableName(parentTable) + (string.IsNullOrEmpty(where) ? "" : " where " + where));
             oledbDatasource.Name = "OLE " + parentTable;
             sourceInstance.AcquireConnections(null);

@@ -126,7 +126,6 @@ namespace CALSANEX.Technical.History.PackageBuilder
             
             path2.AttachPathAndPropagateNotifications(_secondSort.OutputCollection[0], _mergeJoin.InputCollection[1]);
 
-            IDTSVirtualInput100 vInput = _mergeJoin.InputCollection[0].GetVirtualInput();
             _mergeJoinInstance.ReinitializeMetaData();
         }
 

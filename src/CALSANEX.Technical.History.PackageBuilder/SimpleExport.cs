@@ -19,15 +19,14 @@ namespace CALSANEX.Technical.History.PackageBuilder
                         
             ConnectionManager sourceCM =  p.Connections.Add("OLEDB");
             sourceCM.Name = "AdventureDWSource";
-            string aConnectionStringIntegratedSecurityWithRetainSecurityInfo = @"Provider=SQLOLEDB.1;Password=<password>;Persist Security Info=True;User ID=myuser;Initial Catalog=AdventureWorksDW;Data Source=dbserver.example";
-            sourceCM.ConnectionString = aConnectionStringIntegratedSecurityWithRetainSecurityInfo;
+            sourceCM.ConnectionString = @"Provider=SQLOLEDB.1;Password=<password>;Persist Security Info=True;User ID=myuser;Initial Catalog=AdventureWorksDW;Data Source=dbserver.example";
             IDTSComponentMetaData100 oledbDatasource = mainpipe.ComponentMetaDataCollection.New();
             oledbDatasource.ComponentClassID = "DTSAdapter.OleDbSource";
             CManagedComponentWrapper sourceInstance = oledbDatasource.Instantiate();
             sourceInstance.ProvideComponentProperties();
             oledbDatasource.RuntimeConnectionCollection[0].ConnectionManagerID = sourceCM.ID;
             oledbDatasource.RuntimeConnectionCollection[0].ConnectionManager = Microsoft.SqlServer.Dts.Runtime.DtsConvert.GetExtendedInterface(sourceCM);
-            sourceInstance.SetComponentProperty("AccessMode", 2);
+            sourceInstance.SetComponentProperty("AccessMode", (int)AccessMode.SQLCommand);
             sourceInstance.SetComponentProperty("SqlCommand", "Select * from FactInternetSales");
             sourceInstance.AcquireConnections(null);
             sourceInstance.ReinitializeMetaData();
@@ -64,7 +63,6 @@ namespace CALSANEX.Technical.History.PackageBuilder
             for (int i = 0; i < inputCollection.Count; i++)
             {
                 Microsoft.SqlServer.Dts.Runtime.Wrapper.IDTSConnectionManagerFlatFileColumn100 cffc = cmff.Columns.Add();
-                cffc.DataType = inputCollection[i].DataType;
                 cffc.DataType = inputCollection[i].DataType;
                 cffc.DataPrecision = inputCollection[i].Precision;
                 cffc.DataScale = inputCollection[i].Scale;
