@@ -146,7 +146,6 @@ namespace CALSANEX.Business.History.Core
                                 actual.Schema= schema;
                                 actual.ParentKey = parent.PrimaryKey;
                             
-                                Table _table = _database.Tables[fkTableName];
                                 actual.PrimaryKey = primaryKeyOf(fkTableName, schema);
                                 actual._childs = lookForChilds(root, actual);
                                 output.Add(actual);

@@ -100,11 +100,6 @@ namespace Microsoft.SqlServer.Management.Smo
             _database = database;
         }
 
-        public Table this[string name]
-        {
-            get { return this[name, "dbo"]; }
-        }
-
         public Table this[string name, string schema]
         {
             get
