@@ -73,8 +73,8 @@ namespace CalsaNex.Technical.BI.ETL.Pipeline.XmlDestination
 
             // Do not delete, override base class Validate method to return VS_ISVALID if
             // conditions are correct
-            bool bCancel = false; ;
-            FileName = ((object)ComponentMetaData.CustomPropertyCollection[Const_FileName_AttributeName].Value).ToString();
+            bool bCancel = false;
+            FileName = ComponentMetaData.CustomPropertyCollection[Const_FileName_AttributeName].Value.ToString();
             Xml_RootTag = (string)ComponentMetaData.CustomPropertyCollection[Const_XmlRootTag_AttributeName].Value;
             Xml_RowTag = (string)ComponentMetaData.CustomPropertyCollection[Const_XmlRowTag_AttributeName].Value;
 
@@ -121,7 +121,7 @@ namespace CalsaNex.Technical.BI.ETL.Pipeline.XmlDestination
             //Do file stuff here as we load up the variable information we need to write the file.
             //Open up the file.
             // Check and eventually delete file if it already exists.
-            FileName = ((object)ComponentMetaData.CustomPropertyCollection[Const_FileName_AttributeName].Value).ToString();
+            FileName = ComponentMetaData.CustomPropertyCollection[Const_FileName_AttributeName].Value.ToString();
             if (System.IO.File.Exists(FileName))
             {
                 System.IO.File.Delete(FileName);
