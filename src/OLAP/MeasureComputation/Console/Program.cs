@@ -142,8 +142,6 @@ namespace CALSANEX.RealTime.RowMonitor
                 time.Append(sql);
                 time.Append(" CUBE = ");
                 time.Append(olap);
-                
-                Console.ForegroundColor = ConsoleColor.Yellow;
 
                 Console.WriteLine(time.ToString());
 
