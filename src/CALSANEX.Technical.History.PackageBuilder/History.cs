@@ -10,12 +10,12 @@ namespace CALSANEX.Technical.History.PackageBuilder
         
     internal class HistoryExport
     {
-        public List<ConnectionManager> SoureCMs
+        public List<ConnectionManager> SourceCMs
         {
-            get { return _soureCMs; }
-            set { _soureCMs = value; }
+            get { return _sourceCMs; }
+            set { _sourceCMs = value; }
         }
-        private List<ConnectionManager> _soureCMs = new List<ConnectionManager>();
+        private List<ConnectionManager> _sourceCMs = new List<ConnectionManager>();
 
         public List<IDTSComponentMetaData100> OleDBsources
         {
@@ -69,7 +69,7 @@ namespace CALSANEX.Technical.History.PackageBuilder
             ConnectionManager sourceCM = P.Connections.Add("OLEDB");
             sourceCM.Name = "DatabaseSource";
             sourceCM.ConnectionString = connectionstring;
-            SoureCMs.Add(sourceCM);
+            SourceCMs.Add(sourceCM);
         }
 
         private void addDataflow()
@@ -90,8 +90,8 @@ namespace CALSANEX.Technical.History.PackageBuilder
             oledbDatasource.ComponentClassID = "DTSAdapter.OLEDBSource";
             CManagedComponentWrapper sourceInstance = oledbDatasource.Instantiate();
             sourceInstance.ProvideComponentProperties();
-            oledbDatasource.RuntimeConnectionCollection[0].ConnectionManagerID = SoureCMs[0].ID;
-            oledbDatasource.RuntimeConnectionCollection[0].ConnectionManager = Microsoft.SqlServer.Dts.Runtime.DtsConvert.GetExtendedInterface(SoureCMs[0]);
+            oledbDatasource.RuntimeConnectionCollection[0].ConnectionManagerID = SourceCMs[0].ID;
+            oledbDatasource.RuntimeConnectionCollection[0].ConnectionManager = Microsoft.SqlServer.Dts.Runtime.DtsConvert.GetExtendedInterface(SourceCMs[0]);
             sourceInstance.SetComponentProperty("AccessMode", (int)AccessMode.SQLCommand);
             sourceInstance.SetComponentProperty("SqlCommand", "Select * from " + quoteTableName(parentTable) + (string.IsNullOrEmpty(where) ? "" : " where " + where));
             oledbDatasource.Name = "OLE " + parentTable;
